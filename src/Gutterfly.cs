@@ -374,3 +374,116 @@ public sealed class BrowserSession : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 }
+
+// === file: Source/Pause.cs ===
+
+/// <summary>
+/// Hands the browser over to the person: the returned task ends when they click Continue.
+/// <paramref name="always"/> marks a pause that stops the run even with review switched off.
+/// </summary>
+public delegate Task Pause(string message, bool always = false);
+
+// === file: Source/Settings.cs ===
+
+/// <summary>What the window keeps between runs, stored as JSON in the data folder.</summary>
+public sealed class Settings
+{
+    /// <summary>The app's own folder under the user's local application data.</summary>
+    public static string DataDir => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gutterfly");
+
+    /// <summary>The browser profile that uploads and sign-ins use, so sign-ins are kept.</summary>
+    public static string ProfileDir => Path.Combine(DataDir, "BrowserProfile");
+
+    private static string FilePath => Path.Combine(DataDir, "settings.json");
+
+    public string BrowserPath { get; set; } = "";
+    public bool Review { get; set; }
+    public bool DarkTheme { get; set; }
+    public string PartNaming { get; set; } = "{title} ({part}/{total})";
+    public string Title { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Tags { get; set; } = "";
+    public bool Mature { get; set; }
+    public bool AiGenerated { get; set; }
+    public List<string> Images { get; set; } = [];
+    public Dictionary<string, bool> Enabled { get; set; } = [];
+    public Dictionary<string, string> Destinations { get; set; } = [];
+    public Dictionary<string, int> MaxImages { get; set; } = [];
+    public Dictionary<string, int> PageLimits { get; set; } = [];
+    public Dictionary<string, bool> UseTags { get; set; } = [];
+    public Dictionary<string, string> Templates { get; set; } = [];
+    public Dictionary<string, string> TitleTemplates { get; set; } = [];
+    /// <summary>Each subreddit's flair names, under its lower-case name.</summary>
+    public Dictionary<string, List<string>> Flairs { get; set; } = [];
+
+    /// <summary>The saved settings; a missing or unreadable file gives the defaults.</summary>
+    public static Settings Load()
+    {
+        try { return Read(FilePath); }
+        catch (Exception) { return new Settings(); }
+    }
+
+    /// <summary>Reads a settings file; a bad one throws IOException or JsonException.</summary>
+    public static Settings Read(string path) =>
+        JsonSerializer.Deserialize<Settings>(File.ReadAllText(path))
+        ?? throw new JsonException(path + " holds no settings.");
+
+    /// <summary>Writes the settings to <paramref name="path"/>, or to the settings file.</summary>
+    public void Save(string? path = null)
+    {
+        Directory.CreateDirectory(DataDir);
+        File.WriteAllText(path ?? FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+    }
+}
+
+// === file: Source/WindowsTasks.cs ===
+
+/// <summary>
+/// One-time Windows scheduled tasks, made through schtasks.exe, that start this executable with
+/// --run-due at the time an item is due.
+/// </summary>
+public static class WindowsTasks
+{
+    /// <summary>Registers the task; null when that worked, else the error text.</summary>
+    public static string? Create(string name, DateTime at)
+    {
+        // schtasks reads /SD in the user's own date order and separator, with two-digit days and
+        // months and a four-digit year.
+        string date = at.ToString(System.Text.RegularExpressions.Regex.Replace(
+            System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern,
+            "d+|M+|y+", m => m.Value[0] == 'y' ? "yyyy" : new string(m.Value[0], 2)));
+        var (code, output) = Run("/Create", "/F", "/SC", "ONCE", "/TN", name,
+            "/TR", $"\"{Environment.ProcessPath}\" --run-due", "/SD", date, "/ST", at.ToString("HH:mm"));
+        return code == 0 ? null : output;
+    }
+
+    public static bool Exists(string name) => Run("/Query", "/TN", name).Code == 0;
+
+    public static void Delete(string name) => Run("/Delete", "/F", "/TN", name);
+
+    private static (int Code, string Output) Run(params string[] args)
+    {
+        var psi = new ProcessStartInfo("schtasks")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true,
+        };
+        foreach (string arg in args)
+            psi.ArgumentList.Add(arg);
+        try
+        {
+            using var process = Process.Start(psi)!;
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, (error.Result + output).Trim());
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            // schtasks itself could not be started.
+            return (-1, ex.Message);
+        }
+    }
+}

@@ -463,18 +463,29 @@ public static partial class Uploaders
     }
 
     /// <summary>The new post's link, from the confirmation toast or else from the profile's posts.</summary>
-    static async Task<string> XLink(IPage page, Job job)
+    static Task<string> XLink(IPage page, Job job) => PostLink(page, job, "X",
+        "[data-testid='toast'] a[href*='/status/']", "a[data-testid='AppTabBar_Profile_Link']", "article", "a[href*='/status/']");
+
+    /// <summary>The new post's link, from the confirmation toast or else from the profile's posts.</summary>
+    static Task<string> BlueskyLink(IPage page, Job job) => PostLink(page, job, "Bluesky",
+        "[role='alert'] a[href*='/post/']", "a[aria-label='Profile'][href*='/profile/']", "[data-testid^='feedItem-by-']", "a[href*='/post/']");
+
+    /// <summary>
+    /// A site's new post link: the confirmation's link to it, or else the first post on the
+    /// profile that carries the title.
+    /// </summary>
+    static async Task<string> PostLink(IPage page, Job job, string site, string toastLink, string profileLink, string posts, string postLink)
     {
-        string? link = await Href(page, "[data-testid='toast'] a[href*='/status/']", 15_000);
+        string? link = await Href(page, toastLink, 15_000);
         if (link != null) { return link; }
 
-        string profile = await Href(page, "a[data-testid='AppTabBar_Profile_Link']", Short)
-            ?? throw new InvalidOperationException("X: the post could not be confirmed.");
+        string profile = await Href(page, profileLink, Short)
+            ?? throw new InvalidOperationException(site + ": the post could not be confirmed.");
 
         await page.GotoAsync(profile);
         // The first article with the title counts, taken from the profile's posts as they appear
         // on the page.
-        var post = page.Locator("article").Filter(new() { HasTextRegex = ExactTitle(job) }).First;
+        var post = page.Locator(posts).Filter(new() { HasTextRegex = ExactTitle(job) }).First;
 
         int attempt = 0;
         for (; ; attempt++)
@@ -483,9 +494,9 @@ public static partial class Uploaders
             // the search, so there are at most four waits of ten seconds.
             try { await post.WaitForAsync(new() { Timeout = 10_000 }); break; }
             catch (TimeoutException) when (attempt < 3) { await page.ReloadAsync(); }
-            catch (TimeoutException) { throw new InvalidOperationException("X: the post does not show on your profile, so it was probably not sent."); }
+            catch (TimeoutException) { throw new InvalidOperationException(site + ": the post does not show on your profile, so it was probably not sent."); }
         }
-        return await post.Locator("a[href*='/status/']").First.EvaluateAsync<string>("a => a.href");
+        return await post.Locator(postLink).First.EvaluateAsync<string>("a => a.href");
     }
 
     /// <summary>The title, and not a longer one that only adds digits to it.</summary>
