@@ -47,6 +47,9 @@ public sealed class Sites : IAsyncLifetime
         string? page = Pages.FirstOrDefault(p => p.Url.IsMatch(request.Url)).File;
         if (request.Method == "POST")
         {
+            // A server takes a moment to answer, so the page moves on only after the click that
+            // posted has returned.
+            await Task.Delay(200);
             var post = new Post(request.Url, request.PostData ?? "", (1000 + Posts.Count).ToString());
             lock (Posts) Posts.Add(post);
             await route.FulfillAsync(new() { ContentType = "application/json", Body = $"{{\"id\":\"{post.Id}\"}}" });

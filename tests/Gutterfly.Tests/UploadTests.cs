@@ -20,4 +20,139 @@ public sealed class UploadTests(Sites sites)
         Assert.Equal("Night walk\nInk on paper", post.Json.GetProperty("content").GetString());
         Assert.Equal(["one.png", "two.png"], post.Json.GetProperty("attachments").EnumerateArray().Select(a => a.GetString()));
     }
+
+    [Fact]
+    public async Task Reddit_PostsTheImagesWithTheFlairAndTheMatureFlag()
+    {
+        sites.Answers["https://www.reddit.com/api/r/art/flairs"] = """["Fan art", "OC", "Comic"]""";
+        var job = new Job(TestEnv.Pages("a.png", "b.png"), "Night walk", "Ink on paper", [], true, false);
+        string link = await Upload("Reddit", job, "r/art | OC");
+        var post = Received("/api/submit");
+        Assert.Equal($"https://www.reddit.com/r/art/comments/{post.Id}/night_walk/", link);
+        Assert.Equal("""{"subreddit":"art","title":"Night walk","body":"Ink on paper","flair":"OC","nsfw":true,"files":["a.png","b.png"]}""", post.Body);
+    }
+
+    [Fact]
+    public async Task RedditFlairs_AreTheMenusNamesInOrderWithoutBlanksAndRepeats()
+    {
+        sites.Answers["https://www.reddit.com/api/r/comics/flairs"] = """["OC", " Fan   art ", "", "OC", "Strip"]""";
+        Assert.Equal(["OC", "Fan art", "Strip"], await Uploaders.RedditFlairsAsync(sites.Session.Context, "comics"));
+    }
+
+    [Fact]
+    public async Task X_PostsTheImagesAndHashtagsAndReturnsTheToastsLink()
+    {
+        var job = new Job(TestEnv.Pages("a.png", "b.png"), "Night walk", "", ["ink", "digital art"], false, false);
+        string link = await Upload("X", job);
+        var post = Received("/api/tweet");
+        Assert.Equal($"https://x.com/gutterfly_art/status/{post.Id}", link);
+        Assert.Equal("""{"text":"Night walk\n#ink #digitalart","media":["a.png","b.png"]}""", post.Body);
+    }
+
+    [Fact]
+    public async Task X_RefusesMoreThanFourImagesBeforeItNavigatesAndLeavesTheMarkupDump()
+    {
+        int asked = sites.Requests.Count;
+        var job = new Job(TestEnv.Pages("1.png", "2.png", "3.png", "4.png", "5.png"), "Night walk", "", [], false, false);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Upload("X", job));
+        Assert.Contains("X takes 4 images", error.Message);
+        Assert.Equal(asked, sites.Requests.Count);
+        string dump = Assert.Single(Directory.GetFiles(Path.Combine(Settings.DataDir, "debug"), "X-*-failed.txt"));
+        Assert.StartsWith("about:blank", File.ReadAllText(dump));
+    }
+
+    [Fact]
+    public async Task DeviantArt_PublishesTheThreeImagesWithTagsAndFlags()
+    {
+        var job = new Job(TestEnv.Pages("night_walk_1.png", "night_walk_2.png", "night_walk_3.png"), "Night walk", "Ink on paper",
+            ["ink", "digital art"], true, true);
+        string link = await Upload("DeviantArt", job);
+        var post = Received("/_api/deviation/publish");
+        Assert.Equal($"https://www.deviantart.com/gutterfly-art/art/Night-walk-{post.Id}", link);
+        Assert.Equal("""{"title":"Night walk","description":"Ink on paper","tags":["ink","digitalart"],"files":["night_walk_1.png","night_walk_2.png","night_walk_3.png"],"mature":true,"ai":true,"noai":false}""", post.Body);
+    }
+
+    [Fact]
+    public async Task DeviantArt_StopsWhenADraftIsAlreadyNamedLikeTheFirstImage()
+    {
+        sites.Answers["https://www.deviantart.com/_api/drafts"] = """["old sketch"]""";
+        int posted = sites.Posts.Count;
+        var job = new Job(TestEnv.Pages("old-sketch.png"), "Old sketch", "", [], false, false);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Upload("DeviantArt", job));
+        sites.Answers.Remove("https://www.deviantart.com/_api/drafts");
+        Assert.StartsWith("A DeviantArt draft named \"old-sketch\" already exists.", error.Message);
+        Assert.Equal(posted, sites.Posts.Count);
+    }
+
+    [Fact]
+    public async Task EHentai_UploadsThePagesWithCategoryAndDescriptionThenPublishes()
+    {
+        var job = new Job(TestEnv.Pages("page1.png", "page2.png"), "Night walk", "Ink on paper", ["ink"], false, true);
+        string link = await Upload("E-Hentai", job, "Western");
+        var post = Received("/api/gallery");
+        Assert.Equal($"https://e-hentai.org/g/{post.Id}/", link);
+        Assert.Equal("""{"name":"Night walk","category":"Western","ai":true,"comment":"Ink on paper","files":["page1.png","page2.png"]}""", post.Body);
+    }
+
+    [Fact]
+    public async Task Bluesky_PostsInEnglishWithTheAdultLabelAndReturnsTheToastsLink()
+    {
+        sites.Answers["https://bsky.app/api/preferences"] = """{"postLanguage":"Deutsch"}""";
+        var job = new Job(TestEnv.Pages("a.png", "b.png"), "Night walk", "Ink on paper", ["ink"], true, false);
+        string link = await Upload("Bluesky", job);
+        var post = Received("/api/post");
+        Assert.Equal($"https://bsky.app/profile/gutterfly.bsky.social/post/{post.Id}", link);
+        Assert.Equal("""{"text":"Night walk\nInk on paper\n#ink","language":"English","images":["a.png","b.png"],"labels":["Adult"]}""", post.Body);
+    }
+
+    [Fact]
+    public async Task Pixiv_PostsTenTagsWithTheRatingAndTheAiFlag()
+    {
+        var job = new Job(TestEnv.Pages("a.png"), "Night walk", "Ink on paper",
+            Enumerable.Range(1, 12).Select(i => "tag" + i).ToList(), true, true);
+        string link = await Upload("Pixiv", job);
+        var post = Received("/api/illusts");
+        Assert.Equal($"https://www.pixiv.net/artworks/{post.Id}", link);
+        Assert.Equal(Enumerable.Range(1, 10).Select(i => "tag" + i), post.Json.GetProperty("tags").EnumerateArray().Select(t => t.GetString()));
+        Assert.Equal(("Night walk", "Ink on paper", "r18", "aiGenerated"), (post.Json.GetProperty("title").GetString(),
+            post.Json.GetProperty("caption").GetString(), post.Json.GetProperty("xRestrict").GetString(), post.Json.GetProperty("aiType").GetString()));
+    }
+
+    [Fact]
+    public async Task Pixiv_WithNoImageStopsBeforeItOpensTheSite()
+    {
+        int asked = sites.Requests.Count;
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Upload("Pixiv", new Job([], "Night walk", "", [], false, false)));
+        Assert.Equal("Pixiv needs at least one image.", error.Message);
+        Assert.Equal(asked, sites.Requests.Count);
+    }
+}
+
+public sealed class BrowserSessionTests
+{
+    [Fact]
+    public async Task SecondStartJoinsTheRunningBrowserWhichTakesARealFileAndCloses()
+    {
+        string browser = Path.Combine(TestEnv.Stubs, "chromium"), profile = Path.Combine(Settings.DataDir, "session-profile");
+        await using var first = await BrowserSession.StartAsync(browser, profile);
+        await using var second = await BrowserSession.StartAsync(browser, profile);
+        Assert.True(first.Launched);
+        Assert.False(second.Launched);
+
+        // What --selftest checks: a real file set into a real file input, counted by the page.
+        var page = await second.Context.NewPageAsync();
+        await page.SetContentAsync("<input type='file' multiple>");
+        await page.Locator("input").SetInputFilesAsync(Environment.ProcessPath!);
+        Assert.Equal(1, await page.EvaluateAsync<int>("document.querySelector('input').files.length"));
+
+        await second.CloseBrowserAsync();
+        string endpoint = "http://127.0.0.1:" + File.ReadLines(Path.Combine(profile, "DevToolsActivePort")).First() + "/json/version";
+        using var http = new HttpClient();
+        await Assert.ThrowsAsync<HttpRequestException>(async () =>
+        {
+            // The browser gets five seconds to go.
+            for (int attempt = 0; attempt < 10; attempt++, await Task.Delay(500))
+                await http.GetStringAsync(endpoint);
+        });
+    }
 }
