@@ -483,8 +483,8 @@ public static partial class Uploaders
             ?? throw new InvalidOperationException(site + ": the post could not be confirmed.");
 
         await page.GotoAsync(profile);
-        // The first article with the title counts, taken from the profile's posts as they appear
-        // on the page.
+        // The first post with the title counts, taken from the profile's posts as they appear on
+        // the page.
         var post = page.Locator(posts).Filter(new() { HasTextRegex = ExactTitle(job) }).First;
 
         int attempt = 0;

@@ -21,7 +21,7 @@ public sealed class Sites : IAsyncLifetime
     [
         (new(@"^https://discord\.com/channels/"), "discord.html"),
         (new(@"^https://www\.reddit\.com/r/[^/]+/submit\?"), "reddit.html"),
-        (new(@"^https://x\.com/compose/post$"), "x.html"),
+        (new(@"^https://x\.com/(compose/post|gutterfly_art)$"), "x.html"),
         (new(@"^https://www\.deviantart\.com/studio$"), "deviantart.html"),
         (new(@"^https://upload\.e-hentai\.org/managegallery\?act=new$"), "ehentai.html"),
         (new(@"^https://bsky\.app/intent/compose\?"), "bluesky.html"),

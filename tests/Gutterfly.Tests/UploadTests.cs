@@ -8,7 +8,8 @@ public sealed class UploadTests(Sites sites)
     private Task<string> Upload(string platform, Job job, string destination = "") =>
         Uploaders.UploadAsync(platform, sites.Session.Context, job, destination, NoPause);
 
-    private Post Received(string urlPart) => Assert.Single(sites.Posts, p => p.Url.Contains(urlPart));
+    private Post Received(string urlPart, string text = "") =>
+        Assert.Single(sites.Posts, p => p.Url.Contains(urlPart) && p.Body.Contains(text));
 
     [Fact]
     public async Task Discord_PostsTheTextAndBothImagesToTheChannel()
@@ -44,9 +45,24 @@ public sealed class UploadTests(Sites sites)
     {
         var job = new Job(TestEnv.Pages("a.png", "b.png"), "Night walk", "", ["ink", "digital art"], false, false);
         string link = await Upload("X", job);
-        var post = Received("/api/tweet");
+        var post = Received("/api/tweet", "Night walk");
         Assert.Equal($"https://x.com/gutterfly_art/status/{post.Id}", link);
         Assert.Equal("""{"text":"Night walk\n#ink #digitalart","media":["a.png","b.png"]}""", post.Body);
+    }
+
+    [Fact]
+    public async Task X_FindsTheLinkOnTheProfileWhenThePostWasSentByHand()
+    {
+        var job = new Job([], "Harbour at dusk", "", [], false, false);
+        string link = await Uploaders.UploadAsync("X", sites.Session.Context, job, "", async (_, _) =>
+        {
+            // The person posts it and continues once the toast has gone.
+            var page = sites.Session.Context.Pages.Last();
+            await page.ClickAsync("[data-testid='tweetButton']");
+            await page.Locator("[data-testid='toast']").WaitForAsync();
+            await page.Locator("[data-testid='toast']").WaitForAsync(new() { State = WaitForSelectorState.Detached });
+        });
+        Assert.Equal($"https://x.com/gutterfly_art/status/{Received("/api/tweet", "Harbour at dusk").Id}", link);
     }
 
     [Fact]
