@@ -3,10 +3,7 @@ using System.Text.RegularExpressions;
 namespace Gutterfly.Tests;
 
 /// <summary>What a site's server received: the address, the body, and the id it gave back.</summary>
-public sealed record Post(string Url, string Body, string Id)
-{
-    public JsonElement Json => JsonDocument.Parse(Body).RootElement;
-}
+public sealed record Post(string Url, string Body, string Id);
 
 /// <summary>
 /// One browser for the upload tests, started through BrowserSession with stubs/chromium. Its

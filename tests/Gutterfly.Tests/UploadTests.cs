@@ -18,8 +18,7 @@ public sealed class UploadTests(Sites sites)
         string link = await Upload("Discord", job, "https://discord.com/channels/11/22");
         var post = Received("/api/channels/22/messages");
         Assert.Equal("https://discord.com/channels/11/22/" + post.Id, link);
-        Assert.Equal("Night walk\nInk on paper", post.Json.GetProperty("content").GetString());
-        Assert.Equal(["one.png", "two.png"], post.Json.GetProperty("attachments").EnumerateArray().Select(a => a.GetString()));
+        Assert.Equal("""{"content":"Night walk\nInk on paper","attachments":["one.png","two.png"]}""", post.Body);
     }
 
     [Fact]
@@ -129,9 +128,8 @@ public sealed class UploadTests(Sites sites)
         string link = await Upload("Pixiv", job);
         var post = Received("/api/illusts");
         Assert.Equal($"https://www.pixiv.net/artworks/{post.Id}", link);
-        Assert.Equal(Enumerable.Range(1, 10).Select(i => "tag" + i), post.Json.GetProperty("tags").EnumerateArray().Select(t => t.GetString()));
-        Assert.Equal(("Night walk", "Ink on paper", "r18", "aiGenerated"), (post.Json.GetProperty("title").GetString(),
-            post.Json.GetProperty("caption").GetString(), post.Json.GetProperty("xRestrict").GetString(), post.Json.GetProperty("aiType").GetString()));
+        string tags = string.Join(",", Enumerable.Range(1, 10).Select(i => $"\"tag{i}\""));
+        Assert.Equal($$"""{"title":"Night walk","caption":"Ink on paper","tags":[{{tags}}],"xRestrict":"r18","aiType":"aiGenerated","files":["a.png"]}""", post.Body);
     }
 
     [Fact]
