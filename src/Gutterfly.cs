@@ -480,7 +480,7 @@ public static class WindowsTasks
             process.WaitForExit();
             return (process.ExitCode, (error.Result + output).Trim());
         }
-        catch (System.ComponentModel.Win32Exception ex)
+        catch (Win32Exception ex)
         {
             // schtasks itself could not be started.
             return (-1, ex.Message);
