@@ -233,6 +233,8 @@ public static partial class Uploaders
                 // included.
                 await page.Locator("#reddit-post-flair-button").ClickAsync(new() { Timeout = Short });
                 if (flair.Length > 0) {
+                    // As in RedditFlairsAsync, a missing "View all" button is not an error.
+                    await Optional(() => page.Locator("#view-all-flairs-button").ClickAsync(new() { Timeout = 1_500 }));
                     var option = page.Locator("r-post-flairs-modal faceplate-radio-input")
                         .Filter(new() { HasText = flair }).First;
                     await option.ClickAsync(new() { Timeout = Short });

@@ -24,12 +24,12 @@ public sealed class UploadTests(Sites sites)
     [Fact]
     public async Task Reddit_PostsTheImagesWithTheFlairAndTheMatureFlag()
     {
-        sites.Answers["https://www.reddit.com/api/r/art/flairs"] = """["Fan art", "OC", "Comic"]""";
+        sites.Answers["https://www.reddit.com/api/r/art/flairs"] = """["Fan art", "OC", "Comic", "Digital painting"]""";
         var job = new Job(TestEnv.Pages("a.png", "b.png"), "Night walk", "Ink on paper", [], true, false);
-        string link = await Upload("Reddit", job, "r/art | OC");
+        string link = await Upload("Reddit", job, "r/art | Digital painting");
         var post = Received("/api/submit");
         Assert.Equal($"https://www.reddit.com/r/art/comments/{post.Id}/night_walk/", link);
-        Assert.Equal("""{"subreddit":"art","title":"Night walk","body":"Ink on paper","flair":"OC","nsfw":true,"files":["a.png","b.png"]}""", post.Body);
+        Assert.Equal("""{"subreddit":"art","title":"Night walk","body":"Ink on paper","flair":"Digital painting","nsfw":true,"files":["a.png","b.png"]}""", post.Body);
     }
 
     [Fact]
