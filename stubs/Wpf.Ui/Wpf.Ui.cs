@@ -1,6 +1,6 @@
 // Stand-in for the WPF-UI library (namespaces Wpf.Ui.Controls and Wpf.Ui.Appearance), which no
 // registry here serves. It holds only what Gutterfly uses: a plain window and button, and theme
-// and accent managers that put light or dark brushes and the accent brushes into the
+// and accent managers that put light or dark brushes and the accent brush into the
 // application's resources, where the window reads them with DynamicResource.
 using System.Windows;
 using System.Windows.Media;
@@ -54,13 +54,11 @@ namespace Wpf.Ui.Appearance
 
     public static class ApplicationAccentColorManager
     {
-        /// <summary>Sets the accent brushes from the system accent and its three shades.</summary>
-        public static void Apply(Color systemAccent, Color primaryAccent, Color secondaryAccent, Color tertiaryAccent)
-        {
-            ApplicationThemeManager.Set("SystemAccentBrush", systemAccent);
+        /// <summary>
+        /// Sets AccentBrush, the accent the window reads, from the primary accent; the system
+        /// accent and the other shades are not used.
+        /// </summary>
+        public static void Apply(Color systemAccent, Color primaryAccent, Color secondaryAccent, Color tertiaryAccent) =>
             ApplicationThemeManager.Set("AccentBrush", primaryAccent);
-            ApplicationThemeManager.Set("AccentSecondaryBrush", secondaryAccent);
-            ApplicationThemeManager.Set("AccentTertiaryBrush", tertiaryAccent);
-        }
     }
 }
