@@ -299,8 +299,17 @@ public sealed class BrowserSession : IAsyncDisposable
             }
         }
         var playwright = await Playwright.CreateAsync();
-        var browser = await playwright.Chromium.ConnectOverCDPAsync(endpoint);
-        return new BrowserSession(playwright, browser, launched);
+        try
+        {
+            var browser = await playwright.Chromium.ConnectOverCDPAsync(endpoint);
+            return new BrowserSession(playwright, browser, launched);
+        }
+        catch
+        {
+            // A browser gone or refusing since the probe leaves no session to own the driver.
+            playwright.Dispose();
+            throw;
+        }
     }
 
     private static string PortFile(string profileDir) => Path.Combine(profileDir, "DevToolsActivePort");

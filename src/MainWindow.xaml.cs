@@ -757,8 +757,9 @@ public partial class MainWindow : FluentWindow
                 // finishes the rest gives Done.
                 int notDone = item.Rows.Count(r => r.Status != "Done");
                 // Everything finished: close the browser so the next run starts
-                // clean. On a partial run it stays open for the person to finish by hand.
-                if (notDone == 0)
+                // clean. On a partial run it stays open for the person to finish by hand, and a
+                // window the person already had open is left alone, as in the flair reader.
+                if (notDone == 0 && session.Launched)
                     await session.CloseBrowserAsync();
                 item.Status = notDone == 0 ? "Done"
                     : _cancel.IsCancellationRequested ? "Cancelled" : "Incomplete";
