@@ -8,13 +8,10 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
-using System.Security.Principal;
 
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
-
-// === file: Source/ThumbConverter.cs ===
 
 namespace Gutterfly;
 
@@ -24,7 +21,7 @@ public sealed class ThumbConverter : IValueConverter
     {
         string path = (string)value;
         // With the "name" parameter the converter shows only the file name and loads no image.
-        if (parameter is string mode and "name")
+        if (parameter is "name")
             return Path.GetFileName(path);
         try
         {
@@ -50,8 +47,6 @@ public sealed class ThumbConverter : IValueConverter
         throw new NotSupportedException();
 }
 
-// === file: Source/Job.cs ===
-
 public sealed record Job(
     IReadOnlyList<string> Images,
     string Title,
@@ -59,8 +54,6 @@ public sealed record Job(
     IReadOnlyList<string> Tags,
     bool Mature,
     bool AiGenerated);
-
-// === file: Source/Observable.cs ===
 
 /// <summary>
 /// Tiny base for the objects the UI binds to: raises PropertyChanged whenever a property is
@@ -78,8 +71,6 @@ public abstract class Observable : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }
-
-// === file: Source/PlatformRow.cs ===
 
 /// <summary>One place a platform can post to, and the flair to apply when it is Reddit.</summary>
 public sealed class FlairTarget
@@ -160,8 +151,6 @@ public sealed class PlatformRow
     public string DestinationHint { get; init; }
 }
 
-// === file: Source/QueueItem.cs ===
-
 /// <summary>One scheduled (or finished) posting run, stored in the queue.</summary>
 public sealed class QueueItem : Observable
 {
@@ -215,8 +204,6 @@ public sealed class QueueItem : Observable
     }
 }
 
-// === file: Source/ResultRow.cs ===
-
 /// <summary>
 /// One line of the results list. Status, Link and Note can arrive after
 /// the row is created: the post posts in the background while the user switches
@@ -235,8 +222,6 @@ public sealed class ResultRow : Observable
     private string _note;
     public string Note { get => _note; set => Set(ref _note, value); }
 }
-
-// === file: Source/BrowserSession.cs ===
 
 /// <summary>
 /// Connects to the user's own Chromium-based browser (Chrome, Edge, Brave,
@@ -384,15 +369,11 @@ public sealed class BrowserSession : IAsyncDisposable
     }
 }
 
-// === file: Source/Pause.cs ===
-
 /// <summary>
 /// Hands the browser over to the person: the returned task ends when they click Continue.
 /// <paramref name="always"/> marks a pause that stops the run even with review switched off.
 /// </summary>
 public delegate Task Pause(string message, bool always = false);
-
-// === file: Source/Settings.cs ===
 
 /// <summary>What the window keeps between runs, stored as JSON in the data folder.</summary>
 public sealed class Settings
@@ -445,8 +426,6 @@ public sealed class Settings
         File.WriteAllText(path ?? FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
-
-// === file: Source/WindowsTasks.cs ===
 
 /// <summary>
 /// One-time Windows scheduled tasks, made through schtasks.exe, that start this executable with
