@@ -11,7 +11,7 @@ public static partial class Uploaders
     public static async Task<string> UploadAsync(string platform, IBrowserContext context, Job job, string destination, Pause userPause)
     {
         var page = await context.NewPageAsync();
-        page.SetDefaultTimeout(30_000);
+        page.SetDefaultTimeout(Normal);
         // Every pause first writes the page markup, then hands over to the caller's pause.
         var pause = new Pause(async (message, always) =>
         {
@@ -489,8 +489,7 @@ public static partial class Uploaders
         // the page.
         var post = page.Locator(posts).Filter(new() { HasTextRegex = ExactTitle(job) }).First;
 
-        int attempt = 0;
-        for (; ; attempt++)
+        for (int attempt = 0; ; attempt++)
         {
             // A timeout with attempt 0, 1 or 2 reloads and waits again. The fourth timeout ends
             // the search, so there are at most four waits of ten seconds.
